@@ -33,9 +33,14 @@ public class BuzzerManager : MonoBehaviour
 
     private State state;
 
+    private void Awake()
+    {
+        Instance = this;
+    }
+
     /// <summary>
     /// The raised position is read once here, so the top must start in its up position; Deactivate
-    /// then greys the screen, because activity starts false in the scene.
+    /// then greys the screen, because activity starts true in the scene.
     /// </summary>
     public void Start()
     {
