@@ -42,8 +42,9 @@ public class Program
             hidden.SetActive(false);
 
         var lob = menu.GetComponent<lobby>();
+        var ui = menu.GetComponent<NetCodeUI>();
         Set(lob, new { inputField = roomName, lobbyPref = prefab, lobbyParent = rooms });
-        Set(menu.GetComponent<NetCodeUI>(), new { host, inputField = playerName, erlaubt = messages[0], vergeben = messages[1], closed = messages[2], lob });
+        Set(ui, new { host, inputField = playerName, erlaubt = messages[0], vergeben = messages[1], closed = messages[2], lob });
         buzzer = buzzerObject.GetComponent<BuzzerManager>();
         Set(buzzer, new
         {
@@ -56,7 +57,6 @@ public class Program
             if (buzzer.Buzz())
                 buzzer.actualBuzz();
         });
-        var ui = menu.GetComponent<NetCodeUI>();
         commands = new()
         {
             ["room"] = text =>
