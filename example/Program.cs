@@ -48,7 +48,7 @@ public class Program
         buzzer = buzzerObject.GetComponent<BuzzerManager>();
         Set(buzzer, new
         {
-            shaker = buzzer.GetComponent<Shaker>(), timer = buzzer.GetComponent<PunishTimer>(), top, activity = true, geschafft,
+            shaker = buzzer.GetComponent<Shaker>(), timer = buzzer.GetComponent<PunishTimer>(), top, geschafft,
             buzzerButton = buzzer.GetComponent<Button>(), volume = buzzer.GetComponent<Volume>(), ehhh = buzzer.GetComponent<AudioSource>()
         });
         // As Buzz asks of its caller: lock the buzzer when the press counts.

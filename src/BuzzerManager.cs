@@ -40,7 +40,7 @@ public class BuzzerManager : MonoBehaviour
 
     /// <summary>
     /// The raised position is read once here, so the top must start in its up position; Deactivate
-    /// then greys the screen, because activity starts true in the scene.
+    /// then greys the screen, with activity set first so it does not return at once.
     /// </summary>
     public void Start()
     {
@@ -51,6 +51,7 @@ public class BuzzerManager : MonoBehaviour
         // can always set saturation.
         if (!volume.profile.TryGet(out colorAdjustments)) colorAdjustments = profile.Add<UnityEngine.Rendering.Universal.ColorAdjustments>(true);
 
+        activity = true;
         Deactivate();
     }
 

@@ -66,7 +66,7 @@ public class lobby : MonoBehaviour
                 null,
                 true);
 
-            // Not awaited, so StartHost runs before the room exists and before the host joins it.
+            // Not awaited, so StartHost runs before the room exists.
             CreateLobby(joinCode);
 
             NetworkManager.Singleton.StartHost();
@@ -121,7 +121,7 @@ public class lobby : MonoBehaviour
 
             Lobby lobby = await LobbyService.Instance.CreateLobbyAsync(lobbyName, maxPlayers, options);
 
-            JoinLobby(lobby.Id, joinCode);
+            hostLobby = lobby;
 
             Debug.Log("Created lobby " + lobby.Name + " " + lobby.MaxPlayers);
         }
@@ -234,6 +234,7 @@ public class lobby : MonoBehaviour
 
     public async void LeaveLobby()
     {
+        if (hostLobby == null) return;
         try
         {
             // hostLobby is cleared only after removal succeeds; on failure the timers keep running

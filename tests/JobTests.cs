@@ -121,6 +121,7 @@ public class JobTests : IDisposable
         Assert.Equal("Quiz night", room.Name);
         new TcpClient().Connect(IPAddress.Loopback, Port(room));
         Assert.DoesNotContain("RoomPanel", game.Show());
+        Assert.DoesNotContain("already running", log.ToString());
     }
 
     [Fact]
