@@ -119,11 +119,9 @@ public class lobby : MonoBehaviour
                 }
             };
 
-            Lobby lobby = await LobbyService.Instance.CreateLobbyAsync(lobbyName, maxPlayers, options);
+            hostLobby = await LobbyService.Instance.CreateLobbyAsync(lobbyName, maxPlayers, options);
 
-            hostLobby = lobby;
-
-            Debug.Log("Created lobby " + lobby.Name + " " + lobby.MaxPlayers);
+            Debug.Log("Created lobby " + hostLobby.Name + " " + hostLobby.MaxPlayers);
         }
         catch (LobbyServiceException e)
         {
@@ -221,7 +219,7 @@ public class lobby : MonoBehaviour
     {
         try
         {
-            var queryResponse = await LobbyService.Instance.QueryLobbiesAsync();
+            await LobbyService.Instance.QueryLobbiesAsync();
             hostLobby = await LobbyService.Instance.JoinLobbyByIdAsync(id);
 
             JoinRelay(joinCode);
