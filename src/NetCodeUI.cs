@@ -58,8 +58,7 @@ public class NetCodeUI : MonoBehaviour
                 // Counts down so removing children never skips an index.
                 for (int i = tabParent.childCount - 1; i >= 0; i--)
                 {
-                    GameObject tabchild = tabParent.GetChild(i).gameObject;
-                    Destroy(tabchild);
+                    Destroy(tabParent.GetChild(i).gameObject);
                 }
             }
         };
@@ -94,8 +93,7 @@ public class NetCodeUI : MonoBehaviour
         transform.GetChild(1).gameObject.SetActive(true);
         for (int i = tabParent.childCount - 1; i >= 0; i--)
         {
-            GameObject tabchild = tabParent.GetChild(i).gameObject;
-            Destroy(tabchild);
+            Destroy(tabParent.GetChild(i).gameObject);
         }
     }
     
