@@ -45,11 +45,10 @@ public class BuzzerManager : MonoBehaviour
     public void Start()
     {
         upY = top.position.y;
-        var profile = volume.profile;
 
         // Adds the colour override when the volume profile lacks one, so Activate and Deactivate
         // can always set saturation.
-        if (!volume.profile.TryGet(out colorAdjustments)) colorAdjustments = profile.Add<UnityEngine.Rendering.Universal.ColorAdjustments>(true);
+        if (!volume.profile.TryGet(out colorAdjustments)) colorAdjustments = volume.profile.Add<UnityEngine.Rendering.Universal.ColorAdjustments>(true);
 
         activity = true;
         Deactivate();
